@@ -135,6 +135,7 @@ namespace Streckenbauer
                 switch (_action)
                 {
                     case ButtonAction.Install:
+                    case ButtonAction.Repair:
                         Install();
                         break;
                     case ButtonAction.Remove:
