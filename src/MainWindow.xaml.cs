@@ -49,11 +49,13 @@ namespace Streckenbauer
                 }
             }
             
-            // Without a data folder there is no target for the archives, so setup ends.
+            // Without a data folder there is no target for the archives, so setup ends. The
+            // window is closed only after the application has shown it, as Show throws on a
+            // window closed in its constructor.
             if (String.IsNullOrEmpty(_install_base))
             {
                 MessageBox.Show("Zusi ist nicht installiert.", "Eiderstedquerbahn - Setup", MessageBoxButton.OK, MessageBoxImage.Error);
-                Close();
+                Dispatcher.BeginInvoke(new Action(Close));
             }
 
         }
