@@ -40,7 +40,6 @@ namespace Streckenbauer
                 {
                     if (rks != null)
                     {
-                        rks.GetValue("ZusiVerzeichnis");
                         _install_base = rks.GetValue("DatenVerzeichnis") as string;
                         // The flag is 0 when the value is absent. The cast expects a DWORD, which
                         // is what the int written at install produces.
