@@ -147,7 +147,7 @@ namespace Streckenbauer
                         return;
                 }
 
-                    rbtnInstall.IsChecked = false;
+                rbtnInstall.IsChecked = false;
                 rbtnCheckUpdates.IsChecked = false;
                 rbtnRemove.IsChecked = false;
 
