@@ -326,8 +326,8 @@ namespace Streckenbauer
         private void Remove()
         {
             // Removal has four fixed steps, each worth 25 percent.
-            int num_files = 4;
-            int counted_files = 0;
+            int num_steps = 4;
+            int counted_steps = 0;
 
             brdMessage.Visibility = Visibility.Collapsed;
             brdMessage.Dispatcher.Invoke(DispatcherPriority.Background, _emptyDelegate);
@@ -338,28 +338,28 @@ namespace Streckenbauer
 
             string target_dir= Path.Combine(_install_base, @"RollingStock\Deutschland\Epoche3\Akkutriebwagen\BRD\ETA150");
             if (Directory.Exists(target_dir)) Directory.Delete(target_dir, true);
-            counted_files++;
-            pbarProgress.Value = (counted_files * 100) / num_files;
+            counted_steps++;
+            pbarProgress.Value = (counted_steps * 100) / num_steps;
             pbarProgress.Dispatcher.Invoke(DispatcherPriority.Background, _emptyDelegate);
 
             string backup_dir = target_dir + ".alt";
             // The backup is moved back only after the add-on folder is deleted. Directory.Move
             // fails if the target already exists.
             if (Directory.Exists(backup_dir)) Directory.Move(backup_dir, target_dir);
-            counted_files++;
-            pbarProgress.Value = (counted_files * 100) / num_files;
+            counted_steps++;
+            pbarProgress.Value = (counted_steps * 100) / num_steps;
             pbarProgress.Dispatcher.Invoke(DispatcherPriority.Background, _emptyDelegate);
 
             target_dir = Path.Combine(_install_base, @"Routes\Deutschland\Marschbahn");
             if (Directory.Exists(target_dir)) Directory.Delete(target_dir, true);
-            counted_files++;
-            pbarProgress.Value = (counted_files * 100) / num_files;
+            counted_steps++;
+            pbarProgress.Value = (counted_steps * 100) / num_steps;
             pbarProgress.Dispatcher.Invoke(DispatcherPriority.Background, _emptyDelegate);
 
             target_dir = Path.Combine(_install_base, @"Timetables\Deutschland\Marschbahn");
             if (Directory.Exists(target_dir)) Directory.Delete(target_dir, true);
-            counted_files++;
-            pbarProgress.Value = (counted_files * 100) / num_files;
+            counted_steps++;
+            pbarProgress.Value = (counted_steps * 100) / num_steps;
 
             pbarProgress.Visibility = Visibility.Collapsed;
             pbarProgress.Dispatcher.Invoke(DispatcherPriority.Background, _emptyDelegate);
